@@ -108,7 +108,7 @@ internal static class PluginUpdateInstaller
     }
     internal static bool SameProcess(int id,long ticks)
     {
-        try { Process process=Process.GetProcessById(id); return !process.HasExited&&process.StartTime.ToUniversalTime().Ticks==ticks; }
+        try { Process process=Process.GetProcessById(id); return !process.HasExited&&Math.Abs(process.StartTime.ToUniversalTime().Ticks-ticks)<TimeSpan.TicksPerSecond; }
         catch (ArgumentException) { return false; }
     }
     internal static async Task WaitForExit(int host,long hostTicks,int view,long viewTicks,System.Threading.CancellationToken cancel)

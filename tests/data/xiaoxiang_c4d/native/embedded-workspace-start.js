@@ -1,0 +1,1 @@
+0.1.40 embedded-workspace-start.js

@@ -1,0 +1,1 @@
+0.1.40 viewport_bridge.py

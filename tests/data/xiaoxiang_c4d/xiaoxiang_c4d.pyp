@@ -1,0 +1,1 @@
+0.1.40 xiaoxiang_c4d.pyp
